@@ -39,6 +39,13 @@ namespace WAAMP
 
         static IntPtr _computerClass;
 
+        static bool IsComputer(IntPtr ptr)
+        {
+            if (_computerClass == IntPtr.Zero)
+                _computerClass = Il2CppInterop.Runtime.Il2CppClassPointerStore<ControlHandeler_Computer>.NativeClassPtr;
+            return ptr != IntPtr.Zero && Il2CppInterop.Runtime.IL2CPP.il2cpp_object_get_class(ptr) == _computerClass;
+        }
+
         static bool _hookError;
 
         static HarmonyLib.Harmony _h;
@@ -168,6 +175,7 @@ namespace WAAMP
             // The per-round colour cache is cleared here, so the first player beast of the round
             // looks its colour up again.
             TeamPick.NewRound();
+            TeamPick.ApplyToRound();
             if (MapState.CurrentMap == null)
                 MapState.RefreshFromScenes(); // we may have started the Waves game from the vanilla map list
             if (MapState.IsWaampRound)
@@ -175,6 +183,11 @@ namespace WAAMP
                 WaampMod.Log.Msg($"WAAM Waves round on '{MapState.CurrentMap}'.");
                 MapPrep.Prepare();
             }
+        }
+
+        static void WavesInitPostfix()
+        {
+            WaampMod.V($"Waves round started on '{MapState.CurrentMap}'. WAAMP round={MapState.IsWaampRound}.");
         }
 
         static void GamemodeEnabledPrefix(GamemodeEnabled __instance)

@@ -108,8 +108,17 @@ namespace WAAMP
 
         static int _defaultGang = -1;
 
+        /// <summary>
+        /// The game's own player gang is kept on the first call, and team 0 puts it back.
+        /// </summary>
         static void SetGang(int team)
         {
+            try
+            {
+                if (_defaultGang < 0) _defaultGang = GameMode_Waves.PLAYER_GANGID;
+                GameMode_Waves.PLAYER_GANGID = team == 0 ? _defaultGang : team;
+            }
+            catch (Exception e) { Log("gang change failed: " + e.Message); }
         }
 
         internal static void ApplyToRound() { SetGang(Team); }
