@@ -67,6 +67,13 @@ namespace WAAMP.Tests
             Assert.Equal(new Vector3(2, 0, 0), low.bodyHandeler.Hips.PartRigidbody.velocity);
 
             waves = Game.Start("vents");
+            player = Game.Body("Player", Vector3.zero, false);
+            var big = Game.Enemy(waves, new Vector3(15, 0, 15));
+            big.gameObject.name = "Big Enemy";
+            Game.Frames(0.04f);
+            Assert.InRange(Game.Hips(big).y - Game.Hips(player).y, 1f, 1.5f);
+
+            waves = Game.Start("vents");
             var flying = Game.Body("Player", new Vector3(0, 30, 0), false);
             var above = Game.Enemy(waves, new Vector3(15, 0, 15));
             Game.Frames(0.04f);
