@@ -77,7 +77,7 @@ if (map == "chute") { Point(new Vector3(0, 0, 9), SP.Enemy); Point(new Vector3(0
 var server = new GameObject("Server").AddComponent<GBServerSpawnManager>();
 server._spawnInfo = new GameObject("Pattern").AddComponent<SpawnPatternCarrier>();
 server._spawnInfo._options.Add(new SpawnPatternCarrier.Pattern { Mode = GameModeEnum.Normal, MinGangs = 2, MaxGangs = 4, SpawnOptions = new() { 0, 1 } });
-loader._sceneData = new SceneData { SpawnPattern = server._spawnInfo, WavesData = new WavesData { name = map + " (generic)" } };
+loader._sceneData = new SceneData { SpawnPattern = server._spawnInfo, WavesData = Resources.FindObjectsOfTypeAll<WavesData>().FirstOrDefault(w => w.name == map) ?? new WavesData { name = map } };
 var modeObject = new GameObject("Crates mode").AddComponent<GamemodeEnabled>();
 modeObject._neededMode = GameModeEnum.Normal; modeObject._bothSides = new[] { new GameObject("Crates") };
 for (int g = 1; g <= 4; g++) new GameObject("Gang " + g).AddComponent<NetGang>().GangId = g;

@@ -33,8 +33,9 @@ namespace WAAMP
         {
             if (data == null) return;
             string n = MapState.Norm(map);
-            int i = _kept.FindIndex(k => k.Key == n);
-            if (i >= 0) { _kept[i] = new KeyValuePair<string, WavesData>(n, data); return; }
+            // "roof" and "rooftop" are one map, so a kept template is found with Same.
+            int i = _kept.FindIndex(k => MapState.Same(k.Key, n));
+            if (i >= 0) { _kept[i] = new KeyValuePair<string, WavesData>(_kept[i].Key, data); return; }
             _kept.Add(new KeyValuePair<string, WavesData>(n, data));
             _pending.Remove(n);
             WaampMod.Log.Msg($"Waves template captured from '{map}' ({data.name}).");
@@ -72,7 +73,7 @@ namespace WAAMP
             foreach (var name in nativeNames)
             {
                 string n = MapState.Norm(name);
-                if (n.Length > 0 && !_kept.Any(k => k.Key == n)) _pending.Add(n);
+                if (n.Length > 0 && !_kept.Any(k => MapState.Same(k.Key, n))) _pending.Add(n);
             }
         }
 
