@@ -39,6 +39,10 @@ namespace WAAMP
 
         static IntPtr _computerClass;
 
+        /// <summary>
+        /// Compares the native object's own class with ControlHandeler_Computer's, whose class
+        /// pointer is looked up once. A subclass or any other handler does not match.
+        /// </summary>
         static bool IsComputer(IntPtr ptr)
         {
             if (_computerClass == IntPtr.Zero)
@@ -185,6 +189,7 @@ namespace WAAMP
             }
         }
 
+        // The game's Init has run; whether this is a WAAMP round is logged for diagnostics.
         static void WavesInitPostfix()
         {
             WaampMod.V($"Waves round started on '{MapState.CurrentMap}'. WAAMP round={MapState.IsWaampRound}.");
