@@ -33,11 +33,12 @@ namespace WAAMP
         {
             if (data == null) return;
             string n = MapState.Norm(map);
-            // "roof" and "rooftop" are one map, so a kept template is found with Same.
+            // "roof" and "rooftop" are one map, so a kept template and a pending map are found
+            // with Same.
+            _pending.RemoveWhere(p => MapState.Same(p, n));
             int i = _kept.FindIndex(k => MapState.Same(k.Key, n));
             if (i >= 0) { _kept[i] = new KeyValuePair<string, WavesData>(_kept[i].Key, data); return; }
             _kept.Add(new KeyValuePair<string, WavesData>(n, data));
-            _pending.Remove(n);
             WaampMod.Log.Msg($"Waves template captured from '{map}' ({data.name}).");
         }
 
