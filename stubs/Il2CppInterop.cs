@@ -45,11 +45,8 @@ namespace Il2CppInterop.Runtime
 
         internal static IntPtr ClassOf(Type t)
         {
-            lock (_classes)
-            {
-                if (!_classes.TryGetValue(t, out var p)) _classes[t] = p = new IntPtr(0x7000000 + _classes.Count * 8 + 8);
-                return p;
-            }
+            if (!_classes.TryGetValue(t, out var p)) _classes[t] = p = new IntPtr(0x7000000 + _classes.Count * 8 + 8);
+            return p;
         }
 
         public static IntPtr il2cpp_object_get_class(IntPtr obj)

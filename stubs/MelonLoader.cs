@@ -47,7 +47,7 @@ namespace MelonLoader
 
         public static MelonPreferences_Category CreateCategory(string identifier, string display_name)
         {
-            var category = new MelonPreferences_Category(identifier, display_name, Read(identifier));
+            var category = new MelonPreferences_Category(identifier, Read(identifier));
             _categories.Add(category);
             return category;
         }
@@ -74,19 +74,18 @@ namespace MelonLoader
     public class MelonPreferences_Category
     {
         public string Identifier { get; }
-        public string DisplayName { get; }
         public List<MelonPreferences_Entry> Entries { get; } = new List<MelonPreferences_Entry>();
         readonly Dictionary<string, string> _saved;
 
-        internal MelonPreferences_Category(string identifier, string displayName, Dictionary<string, string> saved)
-        { Identifier = identifier; DisplayName = displayName; _saved = saved; }
+        internal MelonPreferences_Category(string identifier, Dictionary<string, string> saved)
+        { Identifier = identifier; _saved = saved; }
 
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null, string description = null)
         {
             T value = default_value;
             if (_saved.TryGetValue(identifier, out var text))
                 value = (T)Convert.ChangeType(text.Trim('"'), typeof(T), CultureInfo.InvariantCulture);
-            var entry = new MelonPreferences_Entry<T> { Identifier = identifier, DisplayName = display_name, Description = description, Value = value };
+            var entry = new MelonPreferences_Entry<T> { Identifier = identifier, Value = value };
             Entries.Add(entry);
             return entry;
         }
@@ -95,8 +94,6 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; set; }
-        public string DisplayName { get; set; }
-        public string Description { get; set; }
     }
 
     public class MelonPreferences_Entry<T> : MelonPreferences_Entry

@@ -91,7 +91,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component { public bool enabled = true; }
+    public class Behaviour : Component { }
     public class MonoBehaviour : Behaviour { }
 
     public class Transform : Component
@@ -105,7 +105,6 @@ namespace UnityEngine
             get => _parent;
             set { var p = position; _parent?._children.Remove(this); _parent = value; value?._children.Add(this); position = p; }
         }
-        public void SetParent(Transform p) => parent = p;
         public Vector3 position
         {
             get => _parent == null ? localPosition : _parent.position + localPosition;

@@ -50,7 +50,7 @@ namespace WAAMP.Tests
             Mod.HarmonyInstance = new HarmonyLib.Harmony(info.Name);
             Mod.OnInitializeMelon();
             LoadLog = _out.ToString();
-            _defaults = MelonPreferences.GetCategory("WAAM").Entries.Select(e => ((object)e, Value(e))).ToArray();
+            _defaults = MelonPreferences.GetCategory("WAAM").Entries.Select(e => ((object)e, ValueOf(e).GetValue(e))).ToArray();
 
             SceneManager.LoadScene("Menu");
             var menu = new GameObject("Menu");
@@ -62,12 +62,12 @@ namespace WAAMP.Tests
             Loader = MonoSingleton<Global>.Instance.SceneLoader = menu.AddComponent<SceneLoader>();
         }
 
-        static object Value(object entry) => entry.GetType().GetProperty("Value").GetValue(entry);
+        static PropertyInfo ValueOf(object entry) => entry.GetType().GetProperty("Value");
 
         // Options back to the loaded values, and an empty log.
         public static void Reset()
         {
-            foreach (var (e, v) in _defaults) e.GetType().GetProperty("Value").SetValue(e, v);
+            foreach (var (e, v) in _defaults) ValueOf(e).SetValue(e, v);
             _out.GetStringBuilder().Clear();
         }
 
