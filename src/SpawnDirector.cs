@@ -1152,15 +1152,16 @@ namespace WAAMP
             if (!Ground(from, 4f, out RaycastHit now)) return "ok(airborne)";
             var plat = now.collider.attachedRigidbody;
             float[] dists = _alwaysSteer ? new[] { 0.6f, 1.2f } : new[] { 1f };
+            string rise = null;
             foreach (var d in dists)
             {
                 if (!Ground(from + dir * d + Vector3.up * 0.5f, 4f, out RaycastHit g)) return "no-floor";
                 if (now.point.y - g.point.y > 1.2f) return $"drop{now.point.y - g.point.y:0.0}";
                 if (_alwaysSteer && plat != null && g.collider.attachedRigidbody != plat) return "other-platform";
                 if (KillZoneAtFloor(g.point)) return "killzone";
-                if (g.point.y - now.point.y > 0.6f) return $"ok(but {g.point.y - now.point.y:0.0} m up onto '{Name(g.collider)}')";
+                if (rise == null && g.point.y - now.point.y > 0.6f) rise = $"ok(but {g.point.y - now.point.y:0.0} m up onto '{Name(g.collider)}')";
             }
-            return "ok";
+            return rise ?? "ok";
         }
 
         static string Name(Collider c)
