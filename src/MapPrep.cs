@@ -4,12 +4,12 @@ using System.Linq;
 using Il2Cpp;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using Il2CppGB.Game.Tool;
 using Il2CppGB.Gamemodes;
 using Il2CppGB.Networking.Components.Server;
 using Il2CppGB.Networking.Utils.Spawn;
 using UnityEngine;
 using UnityEngine.AI;
-using GG = Il2CppGB.Game.Tool.GamemodeEnabled;
 
 namespace WAAMP
 {
@@ -22,7 +22,7 @@ namespace WAAMP
     static class MapPrep
     {
         // GamemodeEnabled components that we already widened early, in Awake (see
-        // Patches.NetworkSetupAwake). Prepare skips these instead of widening them twice.
+        // Patches.GamemodeEnabledPrefix). Prepare skips these instead of widening them twice.
         static readonly HashSet<IntPtr> _widenedEarly = new HashSet<IntPtr>();
 
         /// <summary>
@@ -36,7 +36,7 @@ namespace WAAMP
 
         // Widen one gameplay-classification component from Normal-only to Normal+Waves.
         // Pure component state, never touches the game's global state.
-        internal static bool Widen(GG ge, bool early)
+        internal static bool Widen(GamemodeEnabled ge, bool early)
         {
             // The mode is a flag set, so Normal-only becomes Normal|Waves. An object without
             // Normal, or one that already has Waves, is left alone and returns false.
@@ -92,7 +92,7 @@ namespace WAAMP
             int widenedNow = 0, widenedEarly = 0, inScene = 0;
             // FindObjectsOfTypeAll also returns prefabs and inactive objects, so scene membership
             // is checked below.
-            foreach (var ge in Resources.FindObjectsOfTypeAll<GG>())
+            foreach (var ge in Resources.FindObjectsOfTypeAll<GamemodeEnabled>())
             {
                 if (ge == null) continue;
                 if (!ge.gameObject.scene.IsValid()) continue;  // prefab, not in any scene
@@ -259,18 +259,17 @@ namespace WAAMP
 
             bool hasRespawn = points.Any(p => (p._spawnPointType & GBSpawnPoint.SpawnPointTypes.Respawn) != 0);
 
-            // Despite its name, walkable holds the buried points.
-            var walkable = players.Where(Buried).ToList();
+            var buried = players.Where(Buried).ToList();
             // Example: with 4 points and 1 buried, 3 get AI. With all 4 buried, the list is
             // emptied and all 4 get AI.
-            if (walkable.Count == players.Count) walkable.Clear(); // every floor buried: give up on filtering
-            foreach (var p in walkable)
+            if (buried.Count == players.Count) buried.Clear(); // every floor buried: give up on filtering
+            foreach (var p in buried)
                 WaampMod.V($"Spawn point '{p.gameObject.name}' at {p.transform.position} is under the floor; not used for enemies.");
 
             foreach (var p in players)
             {
                 var t = p._spawnPointType;
-                if (!hasAI && !walkable.Contains(p)) t |= GBSpawnPoint.SpawnPointTypes.AI;
+                if (!hasAI && !buried.Contains(p)) t |= GBSpawnPoint.SpawnPointTypes.AI;
                 // Respawn is added to buried points as well.
                 if (!hasRespawn) t |= GBSpawnPoint.SpawnPointTypes.Respawn;
                 p._spawnPointType = t;
