@@ -52,44 +52,44 @@ namespace WAAMP
 
         static bool _hookError;
 
-        static HarmonyLib.Harmony _h;
+        static HarmonyLib.Harmony _harmony;
         /// <summary>
-        /// Every P call adds to one of these, and Install reports both totals at the end.
+        /// Every Patch call adds to one of these, and Install reports both totals at the end.
         /// </summary>
         static int _ok, _fail;
 
-        internal static void Install(HarmonyLib.Harmony h)
+        internal static void Install(HarmonyLib.Harmony harmony)
         {
-            _h = h;
+            _harmony = harmony;
 
-            P(typeof(GameModeMapTracker), "GetMapsFor", prefix: nameof(TrackerPrefix));
+            Patch(typeof(GameModeMapTracker), "GetMapsFor", prefix: nameof(TrackerPrefix));
 
-            P(typeof(GameManagerNew), "SetupGameMode", prefix: nameof(SetupGameModePrefix));
-            P(typeof(MenuHandlerGamemodes), "OnStartGame", prefix: nameof(StartGamePrefix));
-            P(typeof(Il2CppGB.Core.Loading.SceneLoader), "LoadScene", prefix: nameof(LoadScenePrefix));
+            Patch(typeof(GameManagerNew), "SetupGameMode", prefix: nameof(SetupGameModePrefix));
+            Patch(typeof(MenuHandlerGamemodes), "OnStartGame", prefix: nameof(StartGamePrefix));
+            Patch(typeof(Il2CppGB.Core.Loading.SceneLoader), "LoadScene", prefix: nameof(LoadScenePrefix));
 
             // Every parameterless getter whose name ends in get_WavesData and returns WavesData
             // gets the postfix, not just one exact name.
             foreach (var m in typeof(SceneLoader).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
                 if (m.Name.EndsWith("get_WavesData") && m.ReturnType == typeof(WavesData) && m.GetParameters().Length == 0)
-                    P(m, postfix: nameof(WavesDataPostfix));
+                    Patch(m, postfix: nameof(WavesDataPostfix));
 
-            P(typeof(GameMode_Waves), "Init", prefix: nameof(WavesInitPrefix), postfix: nameof(WavesInitPostfix));
+            Patch(typeof(GameMode_Waves), "Init", prefix: nameof(WavesInitPrefix), postfix: nameof(WavesInitPostfix));
 
-            P(typeof(GamemodeEnabled), "Awake", prefix: nameof(GamemodeEnabledPrefix));
-            P(typeof(GamemodeEnabled), "OnModeChange", prefix: nameof(GamemodeEnabledPrefix));
-            P(typeof(DisableByGamemode), "Start", prefix: nameof(DisableByGamemodePrefix));
-            P(typeof(DisableByGamemode), "OnEnable", prefix: nameof(DisableByGamemodePrefix));
+            Patch(typeof(GamemodeEnabled), "Awake", prefix: nameof(GamemodeEnabledPrefix));
+            Patch(typeof(GamemodeEnabled), "OnModeChange", prefix: nameof(GamemodeEnabledPrefix));
+            Patch(typeof(DisableByGamemode), "Start", prefix: nameof(DisableByGamemodePrefix));
+            Patch(typeof(DisableByGamemode), "OnEnable", prefix: nameof(DisableByGamemodePrefix));
 
-            P(typeof(EscalationManager), "IsAllowedEscalation", prefix: nameof(EscalationPrefix));
+            Patch(typeof(EscalationManager), "IsAllowedEscalation", prefix: nameof(EscalationPrefix));
             // CanEscalate is a property, so its getter is patched. It shares EscalationPrefix with
             // IsAllowedEscalation.
-            P(HarmonyLib.AccessTools.PropertyGetter(typeof(EscalationManager), "CanEscalate"), prefix: nameof(EscalationPrefix));
+            Patch(HarmonyLib.AccessTools.PropertyGetter(typeof(EscalationManager), "CanEscalate"), prefix: nameof(EscalationPrefix));
 
             // The direction hook is optional. The config offers turning it off if the game crashes
             // on load.
             if (WaampMod.DirectionHook.Value)
-                P(typeof(ControlHandeler_Computer), "DirectionCheck", postfix: nameof(DirectionCheckPostfix));
+                Patch(typeof(ControlHandeler_Computer), "DirectionCheck", postfix: nameof(DirectionCheckPostfix));
 
             TeamPick.Install();
 
@@ -101,21 +101,21 @@ namespace WAAMP
         /// install. An exception from AccessTools.Method, such as an ambiguous match, is treated as
         /// not found.
         /// </summary>
-        static void P(Type t, string method, string prefix = null, string postfix = null)
+        static void Patch(Type t, string method, string prefix = null, string postfix = null)
         {
             MethodBase target = null;
             try { target = HarmonyLib.AccessTools.Method(t, method); } catch { }
             if (target == null) { _fail++; WaampMod.Log.Warning($"Patch target not found: {t.Name}.{method}"); return; }
-            P(target, prefix, postfix);
+            Patch(target, prefix, postfix);
         }
 
-        static void P(MethodBase target, string prefix = null, string postfix = null)
+        static void Patch(MethodBase target, string prefix = null, string postfix = null)
         {
             try
             {
                 // Prefix and postfix names are resolved on Patches. That is why the TeamPick
                 // handlers are declared in this class.
-                _h.Patch(target,
+                _harmony.Patch(target,
                     prefix != null ? new HarmonyLib.HarmonyMethod(typeof(Patches), prefix) : null,
                     postfix != null ? new HarmonyLib.HarmonyMethod(typeof(Patches), postfix) : null);
                 _ok++;
@@ -226,7 +226,7 @@ namespace WAAMP
         /// </summary>
         internal static void Hook(Type t, string method, string prefix = null, string postfix = null)
         {
-            P(t, method, prefix, postfix);
+            Patch(t, method, prefix, postfix);
         }
 
         internal static void TeamSizePostfix(MenuHandlerGamemodes __instance)
