@@ -164,7 +164,7 @@ namespace WAAMP
                         // Only door spots from SetupPlayerDoors set checkExit. Those actors stay
                         // put unless the exit has floor within 2.5 m below it and no kill volume.
                         // Enemy door pushes teleport regardless.
-                        if (p.door.checkExit && !(Ground(p.door.exit + Vector3.up * 1.5f, 4f, out var badfloor) && !KillZoneAtFloor(badfloor.point))) { p.done = true; if (_pushLogged++ < 6) WaampMod.V($"Not moving {(p.actor.IsAI ? "enemy" : "player")} out: no safe floor at {Vec(p.door.exit)}."); continue; }
+                        if (p.door.checkExit && !(Ground(p.door.exit + Vector3.up * 1.5f, 4f, out var exitFloor) && !KillZoneAtFloor(exitFloor.point))) { p.done = true; if (_pushLogged++ < 6) WaampMod.V($"Not moving {(p.actor.IsAI ? "enemy" : "player")} out: no safe floor at {Vec(p.door.exit)}."); continue; }
                         Teleport(p.actor, p.door.exit + Vector3.up * 1.2f, null, Vector3.zero);     // push didn't work in time
                         p.done = true;
                         if (_pushLogged++ < 6) WaampMod.V($"{(p.actor.IsAI ? "Enemy" : "Player")} stuck behind a door at {Vec(hips)}; moved out to {Vec(p.door.exit)}.");
@@ -505,17 +505,17 @@ namespace WAAMP
                 if (now - rec.t > 6f) { _placedAt.Remove(key); _maxSpeed.Remove(key); continue; }
                 try
                 {
-                    var rbx = a.bodyHandeler?.Hips?.PartRigidbody;
-                    if (rbx != null) _maxSpeed[key] = Mathf.Max(_maxSpeed.TryGetValue(key, out var ms) ? ms : 0f, rbx.velocity.magnitude);
+                    var rb = a.bodyHandeler?.Hips?.PartRigidbody;
+                    if (rb != null) _maxSpeed[key] = Mathf.Max(_maxSpeed.TryGetValue(key, out var ms) ? ms : 0f, rb.velocity.magnitude);
                     var st = a.actorState;
                     if (st != Il2CppFemur.Actor.ActorState.Dead && st != Il2CppFemur.Actor.ActorState.BeingDestroyed) continue;
                     _placedAt.Remove(key);
                     // At most 10 logs per round; the entry is removed either way.
                     if (_earlyDeaths++ >= 10) continue;
-                    Vector3 now2 = Hips(a);
-                    string floor = Ground(now2, 4f, out var fh) ? $"'{Name(fh.collider)}' {now2.y - fh.point.y:0.0} m below" : "no floor within 4 m";
+                    Vector3 hips = Hips(a);
+                    string floor = Ground(hips, 4f, out var fh) ? $"'{Name(fh.collider)}' {hips.y - fh.point.y:0.0} m below" : "no floor within 4 m";
                     WaampMod.V($"[early] '{MapState.CurrentMap}' {(rec.big ? "big " : "")}enemy went {st} {now - rec.t:0.0} s after dropping in at {Vec(rec.pos)}. " +
-                             $"Now at {Vec(now2)}, floor {floor}, kill zone near: {KillZoneNear(now2, 1.5f)}, top hip speed {(_maxSpeed.TryGetValue(key, out var mx) ? mx : 0f):0.0} m/s.");
+                             $"Now at {Vec(hips)}, floor {floor}, kill zone near: {KillZoneNear(hips, 1.5f)}, top hip speed {(_maxSpeed.TryGetValue(key, out var mx) ? mx : 0f):0.0} m/s.");
                     if (st == Il2CppFemur.Actor.ActorState.Dead && now - rec.t < 0.5f) WaampMod.V("[early]   died instantly; touching within 2 m of the drop spot: " + Touching(rec.pos, 2.0f) + ".");
                 }
                 catch { }
@@ -1103,7 +1103,7 @@ namespace WAAMP
             string map = MapState.CurrentMap;
             bool onMesh = NavMesh.SamplePosition(me, out _, 1.5f, NavMesh.AllAreas);
             // Recomputed from a fresh navmesh sample, not from Steer's cache.
-            bool wafMode = _alwaysSteer || !onMesh;
+            bool waampSteers = _alwaysSteer || !onMesh;
             Vector3 to = player - me; float updown = to.y; to.y = 0f; Vector3 dir = to.normalized;
 
             string Front(float dy)                 // what the movement direction hits, 1.5 m away
@@ -1117,7 +1117,7 @@ namespace WAAMP
 
             string floor = Ground(me, 4f, out RaycastHit fh) ? $"'{Name(fh.collider)}' {me.y - fh.point.y:0.0} m below hips" : "nothing within 4 m";
 
-            WaampMod.Log.Msg($"[stuck] '{map}' enemy hasn't moved for 4 s at {Vec(me)} (state {st}). Driven by: {(wafMode ? "WAAMP steering" : "the game's navmesh AI")} (navmesh within 1.5 m: {onMesh}). Input now {grab}.");
+            WaampMod.Log.Msg($"[stuck] '{map}' enemy hasn't moved for 4 s at {Vec(me)} (state {st}). Driven by: {(waampSteers ? "WAAMP steering" : "the game's navmesh AI")} (navmesh within 1.5 m: {onMesh}). Input now {grab}.");
             WaampMod.Log.Msg($"[stuck]   closest player {to.magnitude:0.0} m away, {(updown >= 0 ? "+" : "")}{updown:0.0} m higher, at {Vec(player)}. Floor under enemy: {floor}.");
             WaampMod.Log.Msg($"[stuck]   toward player: knee {Front(-0.5f)}, chest {Front(+0.4f)}.");
 
@@ -1129,12 +1129,12 @@ namespace WAAMP
                 var gameIn = _gameDir.TryGetValue(a.Pointer, out var g) ? Vec(g) : "never seen overriding";   // what the game wanted when it last overwrote our direction
                 int how = _gameOverwrites.TryGetValue(a.Pointer, out var n) ? n : 0;
                 var ch = a.controlHandeler;
-                var ch6969 = ch != null ? $"grab L={ch.leftGrab} R={ch.rightGrab}, run={ch.run}, onGround={ch.onGround}, jump={ch.jump}" : "?";
-                WaampMod.Log.Msg($"[stuck]   hip speed {speed}; game's own input last seen {gameIn} (overwrote WAAMP {how} times); {ch6969}.");
+                var inputs = ch != null ? $"grab L={ch.leftGrab} R={ch.rightGrab}, run={ch.run}, onGround={ch.onGround}, jump={ch.jump}" : "?";
+                WaampMod.Log.Msg($"[stuck]   hip speed {speed}; game's own input last seen {gameIn} (overwrote WAAMP {how} times); {inputs}.");
             }
             catch (Exception e) { WaampMod.Log.Msg("[stuck]   (extra state unavailable: " + e.Message + ")"); }
 
-            if (wafMode)
+            if (waampSteers)
             {
                 var fan = new System.Text.StringBuilder();
                 // The format sections give a +, - or bare 0 before each angle.
