@@ -43,7 +43,7 @@ namespace WAAMP
         {
             // CurrentGamemode is tested as a bit mask, so any mode carrying the WAVES bit counts
             // as a Waves lobby.
-            try { return m != null && ((int)m.CurrentGamemode & (int)GameModeEnum.WAVES) != 0; }
+            try { return m != null && (m.CurrentGamemode & GameModeEnum.WAVES) != 0; }
             catch { return false; }
         }
 
@@ -157,7 +157,7 @@ namespace WAAMP
                     return;
                 }
                 if (!WaampMod.TeamColourPicker.Value || Team == 0) return;
-                _before.TryGetValue(b.Pointer, out var was);
+                _before.TryGetValue(b.Pointer, out _);
                 // The colour is looked up once per round and shared by every player beast.
                 if (!_roundPrimary.HasValue)
                 {
@@ -171,7 +171,7 @@ namespace WAAMP
                 // just set.
                 b.PrimaryColor = _roundPrimary.Value;
                 b.CostumeColor = _roundCostume.Value;
-                Log($"player {b.ControllerId} gang {b.GangId}: team {Team}, Waves set {C(currentPrimary)}, now {C(_roundPrimary.Value)}.");
+                Log($"player {b.ControllerId} gang {b.GangId}: team {Team}, Waves set {Rgb(currentPrimary)}, now {Rgb(_roundPrimary.Value)}.");
                 var gang = Il2CppGB.Networking.Utils.GBNetUtils.GetGangByID(b.GangId, false);
                 // The gang's colours are set too, so the gang matches its beasts.
                 if (gang != null) { gang.GangColor = _roundPrimary.Value; gang.CostumeColor = _roundCostume.Value; }
@@ -196,19 +196,19 @@ namespace WAAMP
                     var e = Il2CppGB.Data.ColorCacheHandler.GetColourAtIndex(i);
                     if (e == null) continue;
                     // The table text is built only until it has been logged once.
-                    if (!_tableLogged) dump.Append($" [{i}] {name} {C(e.PlayerColour)}");
+                    if (!_tableLogged) dump.Append($" [{i}] {name} {Rgb(e.PlayerColour)}");
                     // The first entry whose loc code contains the team word, in any case, wins.
                     // For example, team 2 takes the first code containing "green".
                     if (found < 0 && name.ToLowerInvariant().Contains(TeamWords[team])) { found = i; primary = e.PlayerColour; costume = e.CostumeColour; }
                 }
                 // Log the full colour table once.
                 if (!_tableLogged) { _tableLogged = true; Log("colour table:" + dump); }
-                if (found >= 0) Log($"team {team} ({TeamWords[team]}) = colour {found} {C(primary)}.");
+                if (found >= 0) Log($"team {team} ({TeamWords[team]}) = colour {found} {Rgb(primary)}.");
                 return found >= 0;
             }
             catch (Exception e) { Log("colour table failed: " + e.Message); return false; }
         }
 
-        static string C(Color c) => $"({c.r:0.00},{c.g:0.00},{c.b:0.00})";
+        static string Rgb(Color c) => $"({c.r:0.00},{c.g:0.00},{c.b:0.00})";
     }
 }
